@@ -575,7 +575,11 @@ namespace Apollo
 
         public void apply_device_settings(Multi_Device md, RTG_Interface rtg, globals_class g)
         {
-
+            rtg.setirrthresholdlow(g.get_irr_threshold_low());
+            rtg.setpowerofftimer(g.get_power_off_timer());
+            rtg.setthresholdpause(g.get_threshold_pause());
+            // One ID a line, stored in flash; an empty line keeps its slot empty.
+            rtg.setdeviceids(g.get_dev_ids_tb_contents().Replace("\r", "").Split('\n').ToList(), true);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using System.Windows.Forms.DataVisualization.Charting;
 
 namespace Apollo
 {
@@ -19,6 +20,7 @@ namespace Apollo
         private core_class core_c;
         private RTG_Interface rtg;
         private stepper stp;
+        private bool connected;
 
         private ComboBox transport_cb;
         private Label info_label;
@@ -27,6 +29,21 @@ namespace Apollo
         private string serial_number;
         private string fw_version;
         private string model_id;
+
+        private api_demo api;
+        private gc_updates gc;
+        private Timer gc_timer;
+        private double max_current;
+
+        private TabPage baselines_tab;
+        private TextBox bl_device_id_tb;
+        private RadioButton bl_line_rb;
+
+        private TextBox irr_threshold_low_tb;
+        private TextBox power_off_timer_tb;
+        private TextBox threshold_pause_tb;
+        private TextBox dev_ids_tb;
+        private Label settings_status_label;
 
         //------------------------------------------------------------------------
         public main_form()
@@ -50,12 +67,209 @@ namespace Apollo
             info_label = add(this, new Label { Name = "info_label", Text = "Not connected", Location = new Point(280, 12), Size = new Size(472, 20) });
             main_tabs = add(this, new TabControl { Name = "main_tabs", Location = new Point(8, 40), Size = new Size(744, 472),
                                                    Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right });
+            build_api_tab();
+            build_gc_tab();
+            build_baselines_tab();
+            build_settings_tab();
         }
         //------------------------------------------------------------------------
         private static T add<T>(Control parent, T c) where T : Control
         {
             parent.Controls.Add(c);
             return (c);
+        }
+        //------------------------------------------------------------------------
+        private static Button add_button(Control parent, string name, string text, int x, int y, EventHandler click)
+        {
+            Button b = add(parent, new Button { Name = name, Text = text, Location = new Point(x, y), AutoSize = true });
+            b.Click += click;
+            return (b);
+        }
+        //------------------------------------------------------------------------
+        private static void add_label(Control parent, string text, int x, int y)
+        {
+            add(parent, new Label { Text = text, Location = new Point(x, y), AutoSize = true });
+        }
+        //------------------------------------------------------------------------
+        private TabPage add_tab(string name, string text)
+        {
+            TabPage tab = new TabPage(text) { Name = name, Size = new Size(736, 446) };
+            main_tabs.TabPages.Add(tab);
+            return (tab);
+        }
+        //------------------------------------------------------------------------
+        private Chart add_chart(TabPage tab, string name, string title, int x, int y, int width, int height)
+        {
+            Chart chart = new Chart();
+            core_c.configure_generic_chart(chart, title, null);
+            chart.Name = name;
+            chart.Location = new Point(x, y);
+            chart.Size = new Size(width, height);
+            chart.ContextMenu = new ContextMenu();
+            chart.ContextMenu.MenuItems.Add("Copy to Clipboard", core_c.save_chart_to_clipboard);
+            chart.ContextMenu.MenuItems.Add("Save to CSV", core_c.save_chart_to_CSV);
+            tab.Controls.Add(chart);
+            return (chart);
+        }
+        //------------------------------------------------------------------------
+        private void build_api_tab()
+        {
+            TabPage tab = add_tab("api_tab", "API Demo");
+            add_label(tab, "API command", 8, 12);
+            add(tab, new ComboBox { Name = "api_cb", Location = new Point(100, 8), Width = 300 });
+            add_button(tab, "api_send_button", "Send", 410, 7, (s, e) => api.execute_command());
+            add_label(tab, "Description", 8, 42);
+            add(tab, new TextBox { Name = "api_description_tb", Location = new Point(8, 60), Size = new Size(716, 90),
+                                   Multiline = true, ReadOnly = true });
+            add_label(tab, "Sent", 8, 160);
+            add(tab, new TextBox { Name = "api_send_detail_detail_tb", Location = new Point(8, 178), Width = 716, ReadOnly = true });
+            add_label(tab, "Received", 8, 210);
+            add(tab, new TextBox { Name = "api_receive_detail_detail_tb", Location = new Point(8, 228), Size = new Size(716, 205),
+                                   Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical });
+            api = new api_demo(tab, rtg);
+            api.update_api_selections();
+        }
+        //------------------------------------------------------------------------
+        private void build_gc_tab()
+        {
+            TabPage tab = add_tab("gc_tab", "Live Readings");
+            Font big = new Font(Font.FontFamily, 14);
+            add(tab, new Label { Name = "gc_irradiance_label", Text = "Irradiance", Font = big, Location = new Point(8, 8), AutoSize = true });
+            add(tab, new TextBox { Name = "gc_irradiance_tb", Location = new Point(130, 8), Width = 120, Font = big, ReadOnly = true });
+            add(tab, new Label { Name = "gc_irradiance_units_label", Text = "W/cm2", Location = new Point(258, 14), AutoSize = true });
+            add(tab, new Label { Name = "gc_dose_label", Text = "Dose", Font = big, Location = new Point(8, 48), AutoSize = true });
+            add(tab, new TextBox { Name = "gc_dose_tb", Location = new Point(130, 48), Width = 120, Font = big, ReadOnly = true });
+            add(tab, new Label { Name = "gc_dose_units_label", Text = "J/cm2", Location = new Point(258, 54), AutoSize = true });
+            add(tab, new TextBox { Name = "gc_current_tb", Location = new Point(8, 100), Width = 120, ReadOnly = true });
+            add(tab, new Label { Name = "gc_current_units_label", Text = "A current", Location = new Point(134, 104), AutoSize = true });
+            add(tab, new TextBox { Name = "gc_max_current_tb", Location = new Point(8, 134), Width = 120, ReadOnly = true });
+            add(tab, new Label { Name = "gc_max_current_units_label", Text = "A highest since Clear", Location = new Point(134, 138), AutoSize = true });
+
+            GroupBox display = add(tab, new GroupBox { Text = "Display", Location = new Point(340, 2), Size = new Size(380, 86) });
+            GroupBox units = add(display, new GroupBox { Text = "Units", Location = new Point(6, 14), Size = new Size(120, 68) });
+            add(units, new RadioButton { Name = "gc_units_watts_rb", Text = "W", Location = new Point(6, 14), AutoSize = true, Checked = true });
+            add(units, new RadioButton { Name = "gc_units_mwatts_rb", Text = "mW", Location = new Point(6, 31), AutoSize = true });
+            add(units, new RadioButton { Name = "gc_units_uwatts_rb", Text = "uW", Location = new Point(6, 48), AutoSize = true });
+            GroupBox graph = add(display, new GroupBox { Text = "Graph", Location = new Point(132, 14), Size = new Size(115, 68) });
+            add(graph, new RadioButton { Name = "gc_graph_irradiance_rb", Text = "Irradiance", Location = new Point(6, 14), AutoSize = true, Checked = true });
+            add(graph, new RadioButton { Name = "gc_graph_dose_rb", Text = "Dose", Location = new Point(6, 31), AutoSize = true });
+            GroupBox show = add(display, new GroupBox { Text = "Show", Location = new Point(253, 14), Size = new Size(120, 68) });
+            add(show, new CheckBox { Name = "gc_display_irradiance_cb", Text = "Irradiance", Location = new Point(6, 14), AutoSize = true, Checked = true });
+            add(show, new CheckBox { Name = "gc_display_dose_cb", Text = "Dose", Location = new Point(6, 31), AutoSize = true, Checked = true });
+
+            add_button(tab, "gc_start_button", "Start", 8, 336, gc_start_click);
+            add_button(tab, "gc_stop_button", "Stop", 90, 336, (s, e) => gc_timer.Stop());
+            add_button(tab, "gc_clear_button", "Clear", 172, 336, (s, e) => { max_current = 0; gc.clear_graph_data(); });
+            CheckBox show_current = add(tab, new CheckBox { Name = "gc_show_current_cb", Text = "Show current", Location = new Point(260, 340),
+                                                             AutoSize = true, Checked = true });
+            show_current.CheckedChanged += (s, e) => gc.set_mode(show_current.Checked ? 0 : 1);
+            add_chart(tab, "gc_chart", "Irradiance", 8, 174, 692, 153);
+
+            gc = new gc_updates(tab);
+            gc.set_start_time(DateTime.Now);
+            gc_timer = new Timer { Interval = 1000 };
+            gc_timer.Tick += gc_timer_tick;
+        }
+        //------------------------------------------------------------------------
+        private void gc_start_click(object sender, EventArgs e)
+        {
+            if (connected == false)
+            {
+                info_label.Text = "Not connected";
+                return;
+            }
+            gc_timer.Start();
+        }
+        //------------------------------------------------------------------------
+        private void gc_timer_tick(object sender, EventArgs e)
+        {
+            double current_pa = 0;
+            if (rtg.getcurrent(ref current_pa) != 0)
+            {
+                return;
+            }
+            double irr_pw = 0, dose_pj = 0;
+            foreach (string line in rtg.send_generic_rtgom_cmd_multiline_response("gd").Split('\r', '\n'))
+            {
+                string[] field = line.Split('=');
+                if ((field.Length == 2) && (field[0] == "Irr")) { irr_pw = Convert.ToDouble(field[1]); }
+                if ((field.Length == 2) && (field[0] == "Dose")) { dose_pj = Convert.ToDouble(field[1]); }
+            }
+            double current = current_pa / 1.0e12;
+            max_current = Math.Max(max_current, current);
+            gc.process_gc_update(current, max_current, irr_pw / 1.0e12, dose_pj / 1.0e12);
+        }
+        //------------------------------------------------------------------------
+        private void build_baselines_tab()
+        {
+            // Exactly 8 fixed controls: baselines keeps the first 8 and drops the rest.
+            baselines_tab = add_tab("baselines_tab", "Baselines");
+            baselines_tab.AutoScroll = true;
+            add_label(baselines_tab, "Device ID", 8, 12);
+            bl_device_id_tb = add(baselines_tab, new TextBox { Name = "bl_device_id_tb", Text = "1001", Location = new Point(75, 8), Width = 80 });
+            add_label(baselines_tab, "Chart type", 170, 12);
+            bl_line_rb = add(baselines_tab, new RadioButton { Name = "bl_line_rb", Text = "Line", Location = new Point(240, 8), Width = 55, Checked = true });
+            add(baselines_tab, new RadioButton { Name = "bl_column_rb", Text = "Column", Location = new Point(300, 8), Width = 70 });
+            add_button(baselines_tab, "bl_load_button", "Load", 380, 7,
+                       (s, e) => new baselines(g.get_home_directory(), baselines_tab, bl_device_id_tb.Text, rtg, bl_line_rb.Checked ? 0 : 1));
+            add_button(baselines_tab, "bl_erase_button", "Erase", 460, 7, (s, e) => rtg.erasebaselines(bl_device_id_tb.Text));
+            add_label(baselines_tab, "Right-click a chart to copy or save it", 8, 32);
+        }
+        //------------------------------------------------------------------------
+        private void build_settings_tab()
+        {
+            TabPage tab = add_tab("settings_tab", "Settings");
+            add_label(tab, "Irradiance Threshold Low", 8, 12);
+            irr_threshold_low_tb = add(tab, new TextBox { Name = "irr_threshold_low_tb", Location = new Point(180, 8), Width = 100 });
+            add_label(tab, "Power Off Timer", 8, 42);
+            power_off_timer_tb = add(tab, new TextBox { Name = "power_off_timer_tb", Location = new Point(180, 38), Width = 100 });
+            add_label(tab, "Threshold Pause", 8, 72);
+            threshold_pause_tb = add(tab, new TextBox { Name = "threshold_pause_tb", Location = new Point(180, 68), Width = 100 });
+            add_label(tab, "Device IDs", 8, 102);
+            dev_ids_tb = add(tab, new TextBox { Name = "dev_ids_tb", Location = new Point(180, 98), Size = new Size(160, 240),
+                                                Multiline = true, ScrollBars = ScrollBars.Vertical });
+            add_button(tab, "settings_load_button", "Load", 380, 7, settings_load_click);
+            add_button(tab, "settings_save_button", "Save", 380, 37, settings_save_click);
+            add_button(tab, "settings_apply_button", "Apply to Device", 380, 67, settings_apply_click);
+            settings_status_label = add(tab, new Label { Name = "settings_status_label", Location = new Point(380, 102), AutoSize = true });
+            show_settings();
+        }
+        //------------------------------------------------------------------------
+        private void show_settings()
+        {
+            irr_threshold_low_tb.Text = g.get_irr_threshold_low();
+            power_off_timer_tb.Text = g.get_power_off_timer();
+            threshold_pause_tb.Text = g.get_threshold_pause();
+            dev_ids_tb.Text = g.get_dev_ids_tb_contents();
+        }
+        //------------------------------------------------------------------------
+        private void keep_settings()
+        {
+            g.set_irr_threshold_low(irr_threshold_low_tb.Text);
+            g.set_power_off_timer(power_off_timer_tb.Text);
+            g.set_threshold_pause(threshold_pause_tb.Text);
+            g.set_dev_ids_tb_contents(dev_ids_tb.Text);
+        }
+        //------------------------------------------------------------------------
+        private void settings_load_click(object sender, EventArgs e)
+        {
+            int code = cfg.read_software_configuration() + cfg.read_device_ids_from_file();
+            show_settings();
+            settings_status_label.Text = (code == 0) ? "Loaded" : "Load failed";
+        }
+        //------------------------------------------------------------------------
+        private void settings_save_click(object sender, EventArgs e)
+        {
+            keep_settings();
+            int code = cfg.write_software_configuration() + cfg.write_device_ids_to_file();
+            settings_status_label.Text = (code == 0) ? "Saved" : "Save failed";
+        }
+        //------------------------------------------------------------------------
+        private void settings_apply_click(object sender, EventArgs e)
+        {
+            keep_settings();
+            core_c.apply_device_settings(new Multi_Device(), rtg, g);
+            settings_status_label.Text = "Applied";
         }
         //------------------------------------------------------------------------
         private void connect_click(object sender, EventArgs e)
@@ -95,6 +309,7 @@ namespace Apollo
             serial_number = rtg.send_generic_rtgom_command("getserialno").Trim();
             double cal_factor_val;
             double.TryParse(cal_factor, out cal_factor_val);
+            connected = true;
             info_label.Text = "SN " + serial_number + ", FW " + fw_version + ", Model " + model_id + ", Cal " + cal_date +
                               ", CF " + (cal_factor_val / 1.0e12).ToString("G4");
 

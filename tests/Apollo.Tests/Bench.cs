@@ -20,7 +20,11 @@ namespace Apollo.Tests
             return rtg;
         });
 
+        private static readonly Lazy<stepper> motion = new Lazy<stepper>(() => new stepper());
+
         public static RTG_Interface sensor { get { return usb.Value; } }
+
+        public static stepper stage { get { return motion.Value; } }
 
         public static int served(string line)
         {
