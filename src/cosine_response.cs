@@ -167,7 +167,7 @@ namespace Apollo
             if (ilt2500_c != null)
             {
                 ilt2500_c.close_rtgom_port();
-                if (ilt2500_c.initialize_interface(1) != 0)
+                if (ilt2500_c.initialize_interface(3) != 0)
                 {
                     // On failed initialisation the handle becomes null, and a later ILT read
                     // through it throws.

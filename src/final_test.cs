@@ -76,6 +76,7 @@ namespace Apollo
             main_tb.Text = "";
             main_tb.Refresh();
             Application.DoEvents();
+            cancel_flag = false;
 
             int error;
             // Switches the visible source off before anything moves. The visible-rejection test

@@ -45,6 +45,24 @@ namespace Apollo
         private TextBox dev_ids_tb;
         private Label settings_status_label;
 
+        private auto_calibrate cal;
+        private NumericUpDown cal_degrees_ud;
+
+        private cosine_response cos;
+
+        private final_test ft;
+        private ComboBox ft_product_cb;
+        private ComboBox ft_wavelength_cb;
+        private NumericUpDown ft_distance_ud;
+        private CheckBox ft_cal_only_cb;
+        private Label ft_result_label;
+
+        private srs_cs580 srs;
+        private DataGridView srs_grid;
+        private CheckBox srs_quick_cb;
+        private CheckBox srs_uncertainty_cb;
+        private Label srs_result_label;
+
         //------------------------------------------------------------------------
         public main_form()
         {
@@ -63,7 +81,7 @@ namespace Apollo
             transport_cb = add(this, new ComboBox { Name = "transport_cb", Location = new Point(75, 8), Width = 110, DropDownStyle = ComboBoxStyle.DropDownList });
             transport_cb.Items.AddRange(new object[] { "USB", "WiFi", "BT", "USB Legacy" });
             transport_cb.SelectedIndex = 0;
-            add(this, new Button { Name = "connect_button", Text = "Connect", Location = new Point(195, 7) }).Click += connect_click;
+            add_button(this, "connect_button", "Connect", 195, 7, connect_click);
             info_label = add(this, new Label { Name = "info_label", Text = "Not connected", Location = new Point(280, 12), Size = new Size(472, 20) });
             main_tabs = add(this, new TabControl { Name = "main_tabs", Location = new Point(8, 40), Size = new Size(744, 472),
                                                    Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right });
@@ -71,6 +89,10 @@ namespace Apollo
             build_gc_tab();
             build_baselines_tab();
             build_settings_tab();
+            build_calibration_tab();
+            build_cosine_tab();
+            build_final_test_tab();
+            build_electrical_tab();
         }
         //------------------------------------------------------------------------
         private static T add<T>(Control parent, T c) where T : Control
@@ -79,11 +101,9 @@ namespace Apollo
             return (c);
         }
         //------------------------------------------------------------------------
-        private static Button add_button(Control parent, string name, string text, int x, int y, EventHandler click)
+        private static void add_button(Control parent, string name, string text, int x, int y, EventHandler click)
         {
-            Button b = add(parent, new Button { Name = name, Text = text, Location = new Point(x, y), AutoSize = true });
-            b.Click += click;
-            return (b);
+            add(parent, new Button { Name = name, Text = text, Location = new Point(x, y), AutoSize = true }).Click += click;
         }
         //------------------------------------------------------------------------
         private static void add_label(Control parent, string text, int x, int y)
@@ -98,7 +118,7 @@ namespace Apollo
             return (tab);
         }
         //------------------------------------------------------------------------
-        private Chart add_chart(TabPage tab, string name, string title, int x, int y, int width, int height)
+        private void add_chart(TabPage tab, string name, string title, int x, int y, int width, int height)
         {
             Chart chart = new Chart();
             core_c.configure_generic_chart(chart, title, null);
@@ -109,7 +129,6 @@ namespace Apollo
             chart.ContextMenu.MenuItems.Add("Copy to Clipboard", core_c.save_chart_to_clipboard);
             chart.ContextMenu.MenuItems.Add("Save to CSV", core_c.save_chart_to_CSV);
             tab.Controls.Add(chart);
-            return (chart);
         }
         //------------------------------------------------------------------------
         private void build_api_tab()
@@ -272,6 +291,124 @@ namespace Apollo
             settings_status_label.Text = "Applied";
         }
         //------------------------------------------------------------------------
+        private void build_calibration_tab()
+        {
+            TabPage tab = add_tab("calibration_tab", "Calibration");
+            add_label(tab, "Irradiance (W/cm2)", 8, 12);
+            add(tab, new TextBox { Name = "cal_factor_irr_tb", Location = new Point(130, 8), Width = 120 });
+            add_button(tab, "cal_read_meter_button", "Read Meter", 260, 7, (s, e) => cal.set_irradiance_value_in_textbox());
+            add_label(tab, "Degrees", 8, 44);
+            cal_degrees_ud = add(tab, new NumericUpDown { Name = "cal_degrees_ud", Location = new Point(130, 40), Width = 120,
+                                                           Minimum = -360, Maximum = 360, DecimalPlaces = 1 });
+            add_button(tab, "cal_rotate_button", "Rotate", 260, 39, (s, e) => cal.step_degrees((double)cal_degrees_ud.Value));
+            add_button(tab, "qth_on_button", "QTH On", 8, 76, (s, e) => core_c.turn_on_QTH());
+            add_button(tab, "qth_off_button", "QTH Off", 100, 76, (s, e) => core_c.turn_off_QTH());
+            cal = new auto_calibrate(tab);
+            cal.set_apollo_handle(rtg);
+        }
+        //------------------------------------------------------------------------
+        private void build_cosine_tab()
+        {
+            TabPage tab = add_tab("cosine_tab", "Cosine Response");
+            add_label(tab, "Technology", 8, 12);
+            ComboBox technology = add(tab, new ComboBox { Name = "cos_technology_cb", Location = new Point(80, 8), Width = 90,
+                                                          DropDownStyle = ComboBoxStyle.DropDownList });
+            technology.Items.AddRange(new object[] { "Apollo", "ILT" });
+            technology.SelectedIndex = 0;
+            technology.SelectedIndexChanged += (s, e) => cos.set_technology_type((string)technology.SelectedItem);
+            add_label(tab, "File name", 185, 12);
+            add(tab, new TextBox { Name = "cos_response_filename_tb", Location = new Point(250, 8), Width = 150 });
+            add_button(tab, "cos_start_button", "Start", 415, 7, (s, e) => cos.collect_cosine_response(serial_number, model_id));
+            add_button(tab, "cos_cancel_button", "Cancel", 497, 7, (s, e) => cos.set_cancel_flag(true));
+            add_button(tab, "cos_test_stepper_button", "Test Stepper", 579, 7, (s, e) => cos.test_stepper());
+            string[] rotations = { "+90 Deg", "-90 Deg", "+10 Deg", "-10 Deg", "+1 Deg", "-1 Deg" };
+            for (int i = 0; i < rotations.Length; i++)
+            {
+                add_button(tab, "cos_rotate_" + i, rotations[i], 8 + i * 82, 40, (s, e) => cos.rotate_adjust(((Button)s).Text));
+            }
+            add(tab, new Label { Name = "cos_resp_status_label", Location = new Point(510, 44), AutoSize = true });
+            add_chart(tab, "cos_resp_chart", "Cosine Response", 8, 76, 716, 360);
+            cos = new cosine_response(tab);
+            cos.g = g;
+            cos.set_apollo_handle(rtg);
+        }
+        //------------------------------------------------------------------------
+        private void build_final_test_tab()
+        {
+            TabPage tab = add_tab("final_test_tab", "Final Test");
+            add_label(tab, "Product", 8, 12);
+            ft_product_cb = add(tab, new ComboBox { Name = "ft_product_cb", Location = new Point(70, 8), Width = 140,
+                                                    DropDownStyle = ComboBoxStyle.DropDownList });
+            ft_product_cb.Items.AddRange(new object[] { "Robot I Standard", "Robot II Standard", "Far Standard", "254 Low Energy 1", "Sliver 254" });
+            ft_product_cb.SelectedIndex = 1;
+            add_label(tab, "Wavelength", 220, 12);
+            ft_wavelength_cb = add(tab, new ComboBox { Name = "ft_wavelength_cb", Location = new Point(295, 8), Width = 70,
+                                                       DropDownStyle = ComboBoxStyle.DropDownList });
+            ft_wavelength_cb.Items.AddRange(new object[] { "254nm", "222nm" });
+            ft_wavelength_cb.SelectedIndex = 0;
+            add_label(tab, "Distance (cm)", 375, 12);
+            ft_distance_ud = add(tab, new NumericUpDown { Name = "ft_distance_ud", Location = new Point(460, 8), Width = 60,
+                                                          Maximum = 500, DecimalPlaces = 1, Value = 30 });
+            ft_cal_only_cb = add(tab, new CheckBox { Name = "ft_cal_only_cb", Text = "Calibration only", Location = new Point(535, 10), AutoSize = true });
+            add_button(tab, "ft_run_button", "Run", 8, 40, final_test_run_click);
+            add_button(tab, "ft_cancel_button", "Cancel", 90, 40, (s, e) => ft.process_cancel());
+            add_button(tab, "ft_post_button", "Post to Web", 172, 40, post_to_web_click);
+            ft_result_label = add(tab, new Label { Name = "ft_result_label", Location = new Point(280, 44), AutoSize = true });
+            add(tab, new TextBox { Name = "final_test_main_tb", Location = new Point(8, 76), Size = new Size(716, 360),
+                                   Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical });
+            ft = new final_test(tab);
+            ft.apollo_c = rtg;
+            ft.glb = g;
+        }
+        //------------------------------------------------------------------------
+        private void final_test_run_click(object sender, EventArgs e)
+        {
+            double cf = core_c.get_apollo_cal_factor_val(rtg);
+            int code = ft.run(serial_number, cf, model_id, (string)ft_product_cb.SelectedItem, (string)ft_wavelength_cb.SelectedItem,
+                              (double)ft_distance_ud.Value, Application.ProductVersion,
+                              core_c.get_device_min_irradiance(model_id, cf), ft_cal_only_cb.Checked);
+            ft_result_label.Text = "Result code " + code;
+        }
+        //------------------------------------------------------------------------
+        private void post_to_web_click(object sender, EventArgs e)
+        {
+            try
+            {
+                new wordpress_connect().post_file_to_page("Calibration Reports", g.get_recording_file_name());
+                ft_result_label.Text = "Posted";
+            }
+            catch (Exception ex)
+            {
+                ft_result_label.Text = "Post failed: " + ex.GetBaseException().Message;
+            }
+        }
+        //------------------------------------------------------------------------
+        private void build_electrical_tab()
+        {
+            TabPage tab = add_tab("electrical_tab", "Electrical Test");
+            srs_quick_cb = add(tab, new CheckBox { Name = "srs_quick_cb", Text = "Quick test", Location = new Point(8, 10), AutoSize = true });
+            srs_uncertainty_cb = add(tab, new CheckBox { Name = "srs_uncertainty_cb", Text = "Uncertainty cycle", Location = new Point(110, 10), AutoSize = true });
+            add_button(tab, "srs_run_button", "Run", 250, 7, electrical_run_click);
+            add_button(tab, "srs_stop_button", "Stop", 332, 7, (s, e) => g.set_srs_test_active(false));
+            srs_result_label = add(tab, new Label { Name = "srs_result_label", Location = new Point(420, 12), AutoSize = true });
+            srs_grid = add(tab, new DataGridView { Name = "srs_grid", Location = new Point(8, 40), Size = new Size(716, 396),
+                                                   AllowUserToAddRows = false, ReadOnly = true });
+        }
+        //------------------------------------------------------------------------
+        private void electrical_run_click(object sender, EventArgs e)
+        {
+            if (srs == null)
+            {
+                srs = new srs_cs580();
+                srs.g = g;
+                srs.config_and_open_rtgom_port(srs.get_class_port_id());
+            }
+            g.set_srs_test_active(true);
+            int code = srs.run_test(rtg, serial_number, model_id, Convert.ToInt32(fw_version), srs_grid,
+                                    srs_quick_cb.Checked, srs_uncertainty_cb.Checked);
+            srs_result_label.Text = "Result code " + code;
+        }
+        //------------------------------------------------------------------------
         private void connect_click(object sender, EventArgs e)
         {
             int transport = transport_values[transport_cb.SelectedIndex];
@@ -320,7 +457,11 @@ namespace Apollo
             if (stp.stepper_active() == false)
             {
                 info_label.Text += " (motion controller not found)";
+                return;
             }
+            cal.s = stp;
+            cos.s = stp;
+            ft.s = stp;
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Apollo
         /// </summary>
         public void post_file_to_page(String page, String file_ptr) {
             // https://github.com/wp-net/WordPressPCL
-            var cc = new WordPressPCL.WordPressClient("https://vendor.example/wp-json");
+            var cc = new WordPressPCL.WordPressClient(Environment.GetEnvironmentVariable("WORDPRESS_URL") ?? "https://vendor.example/wp-json");
 
             var taskQ1 = cc.Pages.GetAll(withAuth: false, embed: false);
             var postsQ1 = taskQ1.Result;

@@ -7,11 +7,13 @@ namespace Apollo.Tests
 {
     public class CalReportTests
     {
-        /// <summary>The folder cal_report names, relative to the working directory off Windows.</summary>
+        /// <summary>The folder cal_report names (off Windows, relative to the working directory).</summary>
+        internal static readonly string certificate_folder = Path.Combine(Directory.GetCurrentDirectory(), @"H:\My Drive\CalCerts");
+
+        /// <summary>The newest certificate of the serial number.</summary>
         internal static string certificate_text(string serial_number)
         {
-            string folder = Path.Combine(Directory.GetCurrentDirectory(), @"H:\My Drive\CalCerts");
-            return File.ReadAllText(Directory.GetFiles(folder, serial_number + "*").Single());
+            return File.ReadAllText(Directory.GetFiles(certificate_folder, serial_number + "*").OrderBy(File.GetLastWriteTime).Last());
         }
 
         /// <summary>Runs the action with the bench's room sensor unlisted, so no scan finds it.</summary>

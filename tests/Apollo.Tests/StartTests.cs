@@ -54,8 +54,7 @@ namespace Apollo.Tests
                 Assert.EndsWith("**End**\\r\\n", received);
 
                 st.find<ComboBox>("api_cb").Text = "";
-                string message = st.close_message_box(() => st.click("api_send_button"));
-                Assert.Equal("Please select an API", message);
+                Assert.Equal("Please select an API", st.click("api_send_button"));
                 Assert.Equal("gi\\n", st.text("api_send_detail_detail_tb"));
             }
         }
@@ -108,7 +107,7 @@ namespace Apollo.Tests
                 TabPage tab = st.find<TabPage>("baselines_tab");
                 st.find<TextBox>("bl_device_id_tb").Text = "1001";
                 st.find<RadioButton>("bl_column_rb").Checked = true;
-                st.click("bl_load_button");
+                Assert.Null(st.click("bl_load_button"));
 
                 Chart[] charts = tab.Controls.OfType<Chart>().ToArray();
                 Assert.Equal(2, charts.Length);

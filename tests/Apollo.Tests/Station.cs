@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Xunit;
 
 namespace Apollo.Tests
 {
@@ -42,16 +43,17 @@ namespace Apollo.Tests
             return control;
         }
 
-        public void click(string name)
+        /// <summary>Clicks the button; returns the text of a message box it showed (closed), or null.</summary>
+        public string click(string name)
         {
-            show(find<Button>(name)).PerformClick();
-            Application.DoEvents();
+            Button button = show(find<Button>(name));
+            return close_message_box(() => { button.PerformClick(); Application.DoEvents(); });
         }
 
         public void connect(string transport)
         {
             find<ComboBox>("transport_cb").SelectedItem = transport;
-            click("connect_button");
+            Assert.Null(click("connect_button"));
         }
 
         public void write_wireless_device_list()
@@ -70,8 +72,7 @@ namespace Apollo.Tests
             }
         }
 
-        /// <summary>Runs the action, closing the message box it shows; returns that box's text.</summary>
-        public string close_message_box(Action action)
+        private string close_message_box(Action action)
         {
             string message = null;
             Timer timer = new Timer { Interval = 200 };
