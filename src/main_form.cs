@@ -13,8 +13,7 @@ namespace Apollo
     class main_form : Form
     {
         // Transport values of the transport_cb entries, in their order
-        private static readonly int[] transport_values = { (int)RTG_ENUM.RTG_USB, (int)RTG_ENUM.RTG_WIFI,
-                                                           (int)RTG_ENUM.RTG_BT, (int)RTG_ENUM.RTG_USB_LEGACY };
+        private static readonly int[] transport_values = { (int)RTG_ENUM.RTG_USB, (int)RTG_ENUM.RTG_WIFI };
         internal globals_class g;
         private config cfg;
         private core_class core_c;
@@ -79,7 +78,7 @@ namespace Apollo
 
             add(this, new Label { Text = "Transport", Location = new Point(8, 12), AutoSize = true });
             transport_cb = add(this, new ComboBox { Name = "transport_cb", Location = new Point(75, 8), Width = 110, DropDownStyle = ComboBoxStyle.DropDownList });
-            transport_cb.Items.AddRange(new object[] { "USB", "WiFi", "BT", "USB Legacy" });
+            transport_cb.Items.AddRange(new object[] { "USB", "WiFi" });
             transport_cb.SelectedIndex = 0;
             add_button(this, "connect_button", "Connect", 195, 7, connect_click);
             info_label = add(this, new Label { Name = "info_label", Text = "Not connected", Location = new Point(280, 12), Size = new Size(472, 20) });

@@ -266,7 +266,7 @@ class SerialDevice(threading.Thread):
 def serve_udp(bench, reply_port):
     """The sensor over WiFi: a command ends at "\\r" and may come in pieces; each reply line goes
     in its own datagram to the sender's address at reply_port, 300 ms after the command and
-    100 ms apart."""
+    100 ms apart (the info reply 400 ms apart, as the device sends it)."""
     sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
     sock.bind(("127.0.0.1", 2000))
     replies = queue.Queue()
@@ -274,11 +274,11 @@ def serve_udp(bench, reply_port):
     def send_replies():
         out = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
         while True:
-            address, lines, due = replies.get()
+            address, lines, due, gap = replies.get()
             time.sleep(max(0.0, due - time.time()))
             for line in lines:
                 out.sendto((line + "\r\n").encode(), (address, reply_port))
-                time.sleep(0.1)
+                time.sleep(gap)
 
     def receive():
         pending = {}
@@ -294,7 +294,8 @@ def serve_udp(bench, reply_port):
                         lines = ["-1"]
                     lines = ["unknown command"] if lines is None else lines
                     log("UDP < %s  > %s" % (command, " | ".join(lines[:3])))
-                    replies.put((address, lines, time.time() + 0.3))
+                    gap = 0.4 if command.split()[0] in ("gi", "getinfo") else 0.1
+                    replies.put((address, lines, time.time() + 0.3, gap))
 
     threading.Thread(target=send_replies, daemon=True).start()
     threading.Thread(target=receive, daemon=True).start()
