@@ -76,7 +76,7 @@ namespace Apollo
             Text = "Apollo Test Station";
             ClientSize = new Size(760, 520);
 
-            add(this, new Label { Text = "Transport", Location = new Point(8, 12), AutoSize = true });
+            add_label(this, "Transport", 8, 12);
             transport_cb = add(this, new ComboBox { Name = "transport_cb", Location = new Point(75, 8), Width = 110, DropDownStyle = ComboBoxStyle.DropDownList });
             transport_cb.Items.AddRange(new object[] { "USB", "WiFi" });
             transport_cb.SelectedIndex = 0;
