@@ -11,9 +11,10 @@ namespace Apollo
         /// </summary>
         private static async System.Threading.Tasks.Task<WordPressPCL.WordPressClient> GetClient()
         {
-            var client = new WordPressPCL.WordPressClient("http://wordpress.example/wp-json/");
+            var client = new WordPressPCL.WordPressClient("https://wordpress.example/wp-json/");
             client.AuthMethod = WordPressPCL.Models.AuthMethod.JWT;
-            await client.RequestJWToken("user", "password");
+            // The account comes from the environment, so no credentials are held in the program.
+            await client.RequestJWToken(Environment.GetEnvironmentVariable("WORDPRESS_USER"), Environment.GetEnvironmentVariable("WORDPRESS_PASSWORD"));
             // will authenticate using a JSON Web Token obtained via the /wp-json/jwt-auth/v1/token endpoint, requiring the JWT Authenication WordPress plugin.
             return client;
         }
