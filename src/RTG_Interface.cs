@@ -261,13 +261,12 @@ namespace Apollo
         //                  Fail - "Error"
         public string send_generic_rtgom_command(string command_str)
         {
-            string response_str = null;
+            string response_str = "Error";
             int attempts = 0;
             bool exit_loop = false;
 
             // This is a retry loop that resends the whole command. If max_retries is 0 or less the
-            // body never runs and null is returned, so callers that call Contains on the result
-            // will throw.
+            // body never runs and "Error" is returned.
             while ((exit_loop == false) && (attempts < max_retries))
             {
                 if (send_rtgom_command(command_str) == 0)
@@ -310,11 +309,14 @@ namespace Apollo
         // This command sends the RTGOM command, but does not wait for a response until called by rece_rtgom_response_all
         public int send_rtgom_command_no_delay(string rtg_cmd)
         {
-            // Only serial transports send here. For WiFi nothing is sent and 0 is still returned,
-            // so the following read waits on a reply that was never requested.
+            // Serial transports send without the per-character delay; WiFi sends as usual.
             if (transport_type == (int)RTG_ENUM.RTG_USB || transport_type == (int)RTG_ENUM.RTG_BT || transport_type == (int)RTG_ENUM.RTG_USB_LEGACY)
             {
                 return (rtg_serial.send_text_no_delay(rtg_cmd));
+            }
+            else if (transport_type == (int)RTG_ENUM.RTG_WIFI)
+            {
+                return (rtg_udp.send_text(rtg_cmd));
             }
 
             return 0;
@@ -389,7 +391,7 @@ namespace Apollo
         //                  Fail - "Error"
         public string send_generic_rtgom_command_receive_all(string command_str, int command_delay_secs)
         {
-            string response_str = null;
+            string response_str = "Error";
             int attempts = 0;
             bool exit_loop = false;
             bool multiline = multi_line_response(command_str);
@@ -449,7 +451,7 @@ namespace Apollo
         //                  Fail - a response containing the appropriate transport error message
         public string send_generic_rtgom_cmd_multiline_response(string command_str)
         {
-            string response_str = null;
+            string response_str = "Error";
             int attempts = 0;
             bool exit_loop = false;
 
@@ -458,8 +460,11 @@ namespace Apollo
                 if (send_rtgom_command(command_str) == 0)
                 {
                     bool cont_loop = false;
+                    // Each attempt gathers its reply afresh, so lines of a failed attempt are not kept.
+                    response_str = null;
                     // This inner loop reads lines until a terminator. A transport error counts as
-                    // one attempt and goes back to resending the command.
+                    // one attempt and goes back to resending the command, and the last error is
+                    // returned once the attempts run out.
                     while (!cont_loop)
                     {
                         string line = receive_rtgom_response();
@@ -480,6 +485,7 @@ namespace Apollo
                         }
                         else if (line.Contains("Error") || line.Contains("-999"))
                         {
+                            response_str = line;
                             attempts = attempts + 1;
                             if (attempts > (max_retries - 5))       // Give it a little bit longer on reaching half way
                             {
@@ -644,7 +650,7 @@ namespace Apollo
         //                 Fail - returns "Error"
         public string setsampletimetemp(int sampletime_ms)
         {
-            return (send_generic_rtgom_command("setsampletimetemp "+String.Format("{0:N0}", sampletime_ms)));
+            return (send_generic_rtgom_command("setsampletimetemp "+String.Format("{0}", sampletime_ms)));
         }
 
 
@@ -665,7 +671,7 @@ namespace Apollo
         //                 Fail - returns "Error"
         public string usefeedbackrestemp(int rf_num)
         {
-            return send_generic_rtgom_command("usefeedbackrestemp " + String.Format("{0:N0}", rf_num));
+            return send_generic_rtgom_command("usefeedbackrestemp " + String.Format("{0}", rf_num));
         }
 
 
@@ -1157,8 +1163,8 @@ namespace Apollo
                             // stay the same length.
                             string[] xy = raw_data.Split(',');
                             double x_val = Convert.ToDouble(xy[0]);
-                            x.Add(x_val);
                             double y_val = Convert.ToDouble(xy[1]);
+                            x.Add(x_val);
                             y.Add(y_val);
                         }
                         catch
@@ -1200,9 +1206,13 @@ namespace Apollo
         // the RTG-OM.  
         public int erasebaselines(string device_id)
         {
-            // This returns only the send status. The meter's reply is not read and stays in the
-            // receive path for the next read.
-            return send_rtgom_command("erasebaselines " + device_id);
+            // The meter's reply is read here, so it is not left for the next read; 1 when the
+            // command could not be sent or no reply came.
+            if (send_rtgom_command("erasebaselines " + device_id) != 0)
+            {
+                return 1;
+            }
+            return (receive_rtgom_response().Contains("Error") ? 1 : 0);
         }
 
 

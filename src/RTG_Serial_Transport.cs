@@ -324,8 +324,8 @@ namespace Apollo
                 serial_port.DiscardInBuffer();
 
          
-                // The terminator is always "\r" here, whatever the baud rate.
-                serial_port.Write(text_out + "\r");
+                // The terminator follows the same rule as send_text: "\r" at 115200, "\n" otherwise.
+                serial_port.Write(text_out + ((serial_port.BaudRate == 115200) ? "\r" : "\n"));
          
             }
             catch

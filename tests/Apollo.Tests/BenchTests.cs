@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Xunit;
 
 namespace Apollo.Tests
@@ -60,6 +61,16 @@ namespace Apollo.Tests
             Assert.Equal("-999\r", wifi.send_generic_rtgom_command("getirrthresholdlow"));
             Assert.Equal(before + 3, Bench.served("UDP < getirrthresholdlow"));
             wifi.send_generic_rtgom_command("setirrthresholdlow 0");
+
+            string no_delay = null;
+            Thread sender = new Thread(() => no_delay = wifi.send_generic_rtgom_command_no_delay("getserialno")) { IsBackground = true };
+            sender.Start();
+            Assert.True(sender.Join(10000), "the no-delay command was not sent over WiFi");
+            Assert.Equal("AP1001\r", no_delay);
+
+            int sample_times = Bench.served("< setsampletimetemp 1000 ");
+            Bench.sensor.setsampletimetemp(1000);
+            Assert.Equal(sample_times + 1, Bench.served("< setsampletimetemp 1000 "));    // no group separator
         }
 
         [Fact]
@@ -109,6 +120,11 @@ namespace Apollo.Tests
             Assert.Equal("Add On,2\r", baselines[257]);
             Assert.Equal(0, Bench.sensor.getbaselines("4242", ref baselines));
             Assert.Empty(baselines);
+
+            RTG_Interface wifi = new RTG_Interface();
+            Assert.Equal(0, wifi.initialize_interface((int)RTG_ENUM.RTG_WIFI, "127.0.0.1", "5005", 3));
+            Assert.Equal(0, wifi.erasebaselines("4242"));
+            Assert.Equal("AP1001\r", wifi.send_generic_rtgom_command("getserialno"));    // not the erase's reply
 
             List<double> x = new List<double>(), y = new List<double>();
             Assert.Equal(0, Bench.sensor.getrawdata(ref x, ref y));
