@@ -50,9 +50,9 @@ namespace Apollo
             // value, 82 characters wide to match the separator lines.
             report_string += string.Format("{0,-40}{1,42}\r\n", "CALIBRATION_DATE:", date_time.ToString("dd-MMM-yyyy"));
             report_string += "\r\n";
-            // The "hh" format is a 12-hour clock, so a morning and an evening run in the same
-            // minute give the same record number and file name.
-            report_string += string.Format("{0,-40}{1,42}\r\n", "RECORD NUMBER:", serial_number + date_time.ToString("yyyyMMddhhmmss"));
+            // The "HH" format is a 24-hour clock, so a morning and an evening run in the same
+            // minute give different record numbers and file names.
+            report_string += string.Format("{0,-40}{1,42}\r\n", "RECORD NUMBER:", serial_number + date_time.ToString("yyyyMMddHHmmss"));
             report_string += "\r\n";
             report_string += string.Format("{0,-40}{1,42}\r\n", "CALIBRATION ORGAINIZATION:", "SAMPLE OPTICS CO");
             report_string += string.Format("{0,-40}{1,42}\r\n", "", "100 EXAMPLE ROAD");
@@ -124,7 +124,7 @@ namespace Apollo
 
             // Uses the same string as the record number, so the file name matches the certificate;
             // no extension is added.
-            return send_report_to_file(serial_number + date_time.ToString("yyyyMMddhhmmss"));
+            return send_report_to_file(serial_number + date_time.ToString("yyyyMMddHHmmss"));
 
         }
 

@@ -169,9 +169,9 @@ namespace Apollo
                 ilt2500_c.close_rtgom_port();
                 if (ilt2500_c.initialize_interface(3) != 0)
                 {
-                    // On failed initialisation the handle becomes null, and a later ILT read
-                    // through it throws.
-                    ilt2500_c = null;
+                    // On failed initialisation the handle is kept for the next sweep's scan, and
+                    // this sweep stops before it moves.
+                    cancel_flag = true;
                 }
             }
         }
@@ -237,6 +237,11 @@ namespace Apollo
             // the Cancel button can set cancel_flag.
             Application.DoEvents();
             initialize_meter();
+            if (cancel_flag == true)
+            {
+                status_lbl.Text = "Reference meter not found.";
+                return;
+            }
             // The sweep starts from the zero position turned to -90, and the final -90 rotation
             // from +90 returns it to zero.
             s.rotate_stepper_deg(-90 * rotate_factor);

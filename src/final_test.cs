@@ -211,16 +211,17 @@ namespace Apollo
                 if (!System.IO.File.Exists(fname)) {
                     skip_header = true;
                 }
-                // Appends to the file. The writer is not closed if a write throws, and the empty
-                // catch hides that case.
-                System.IO.StreamWriter sw = new System.IO.StreamWriter(fname, true);
-                if (skip_header) { sw.WriteLine("Date,SerialNumber,CalFactorValue,CalIrradiance,CalSource"); }
+                // Appends to the file. The writer is closed even when a write throws, and the
+                // empty catch hides that case.
+                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fname, true)) {
+                    if (skip_header) { sw.WriteLine("Date,SerialNumber,CalFactorValue,CalIrradiance,CalSource"); }
 
-                // Column order here is factor, then irradiance, which matches the header but is
-                // the reverse of the parameter order.
-                string send_text = DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss.fff") + "," + sn + "," + cal_factor + "," + cal_irr + "," + cal_source;
-                sw.WriteLine(send_text);
-                sw.Close();
+                    // Column order here is factor, then irradiance, which matches the header but is
+                    // the reverse of the parameter order.
+                    string send_text = DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss.fff") + "," + sn + "," + cal_factor + "," + cal_irr + "," + cal_source;
+                    sw.WriteLine(send_text);
+                    sw.Close();
+                }
             }
             catch { }
         }
@@ -444,7 +445,10 @@ namespace Apollo
                 // Waits 2 s before each of three readings so that the visible source can settle.
                 // Any single reading above the limit fails at once.
                 System.Threading.Thread.Sleep(2000);
-                double irr = get_apollo_irr();
+                double irr;
+                // A reply that does not parse throws; the visible source is switched off first.
+                try { irr = get_apollo_irr(); }
+                catch { pr.disable_power(); pr.close_relay_port(); throw; }
                 if (irr > vis_rej_max_irr) {
                     main_tb.AppendText("Vis Irr (" + irr.ToString("G4") + " W/cm2) > Max Allowed (" + vis_rej_max_irr.ToString("G4") + " W/cm2)\r\n");
                     main_tb.AppendText("Visible rejection test failed. Process terminated.\r\n");

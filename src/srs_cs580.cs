@@ -404,10 +404,11 @@ namespace Apollo {
                 sw.WriteLine("Model = " + model_id);
                 sw.WriteLine("Firmware Version = " + fw_ver);
                 sw.WriteLine("Setpoint,Reading");
-                for (int i = 0; i < setpoints.Count; i++) {
+                for (int i = setpoints.Count - readings.Count; i < setpoints.Count; i++) {
                     // readings are indexed in reverse because run_test collects them from the
-                    // highest setpoint down, while setpoints is ascending. This assumes readings
-                    // has as many entries as setpoints.
+                    // highest setpoint down, while setpoints is ascending. A run that stopped
+                    // early has readings only for its highest setpoints, and only those rows
+                    // are written.
                     String results = setpoints[i].ToString("G4") + "," + readings[setpoints.Count - i - 1].ToString("G4");
                     sw.WriteLine(results);
                 }
@@ -561,6 +562,10 @@ namespace Apollo {
                         detector_current, 
                         readings_list);
                 }
+
+                // A failed or cancelled trial ends the cycle, so its result is the one returned.
+                if (result != 0)
+                    break;
             }
             
             send_text("SOUT OFF");

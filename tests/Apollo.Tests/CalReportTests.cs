@@ -19,7 +19,13 @@ namespace Apollo.Tests
         /// <summary>Runs the action with the bench's room sensor unlisted, so no scan finds it.</summary>
         internal static void without_room_sensor(Action action)
         {
-            const string link = "/dev/ttyUSB-COM8", hidden = "/dev/hidden-COM8";
+            without_device("COM8", action);
+        }
+
+        /// <summary>Runs the action with the bench's device on the port unlisted, so no scan finds it.</summary>
+        internal static void without_device(string port, Action action)
+        {
+            string link = "/dev/ttyUSB-" + port, hidden = "/dev/hidden-" + port;
             bool present = File.Exists(link);
             if (present) { File.Move(link, hidden); }
             try { action(); }

@@ -71,7 +71,9 @@ namespace Apollo.Tests
                 Assert.Equal(0, readings.OrderBy(r => r[1]).Last()[0]);
 
                 st.find<ComboBox>("cos_technology_cb").SelectedItem = "ILT";
-                Assert.Null(st.click("cos_start_button"));
+                CalReportTests.without_device("COM4", () => Assert.Null(st.click("cos_start_button")));
+                Assert.Equal("Reference meter not found.", st.text("cos_resp_status_label"));
+                Assert.Null(st.click("cos_start_button"));        // found again by the next sweep
                 readings = cosine_readings(st);
                 Assert.Equal(37, readings.Length);
                 Assert.Contains(readings, r => r[1] > 0);
@@ -116,6 +118,22 @@ namespace Apollo.Tests
                     Assert.Equal(row.Cells[0].Value, row.Cells[1].Value);     // as set, to 4 digits
                     Assert.NotEqual("", row.Cells[2].Value);
                 }
+
+                // Stop during the first trial of an uncertainty cycle: the cycle ends there, and
+                // the file keeps the points measured before the stop.
+                st.find<CheckBox>("srs_uncertainty_cb").Checked = true;
+                Timer stop = new Timer { Interval = 5000 };
+                stop.Tick += (s, e) => { stop.Stop(); st.find<Button>("srs_stop_button").PerformClick(); };
+                stop.Start();
+                Assert.Null(st.click("srs_run_button"));
+
+                Assert.Equal("Result code 2", st.text("srs_result_label"));
+                string[] lines = File.ReadAllLines(Directory.GetFiles(Path.Combine(st.form.g.get_home_directory(), "Inventory"), "eTest_out_*.csv").Single());
+                Assert.Equal(1, lines.Count(l => l.StartsWith("Serial Number = ")));
+                string[] rows = lines.SkipWhile(l => l != "Setpoint,Reading").Skip(1).ToArray();
+                Assert.InRange(rows.Length, 1, 6);
+                Assert.All(rows, r => Assert.Equal(r.Split(',')[0], r.Split(',')[1]));
+                Assert.Equal("1E-06,1E-06", rows.Last());
             }
         }
 
