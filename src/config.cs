@@ -87,10 +87,10 @@ namespace Apollo
                 // The threshold is written exactly as held in g, so a value containing a comma
                 // would be cut at the first comma when read back.
                 st.WriteLine("Irradiance Threshold Low," + g.get_irr_threshold_low());
-                // Splitting on '\n' leaves the '\r' of each "\r\n" line ending on the entry, so
-                // each Device ID line written here carries a trailing carriage return; a trailing
-                // newline also yields a final empty entry written as "Device ID,".
-                sa = g.get_dev_ids_tb_contents().Split('\n').ToList();
+                // Carriage returns are stripped so that each ID is written as it was typed; a final
+                // line ending starts no further entry, while an empty line inside keeps its slot.
+                sa = g.get_dev_ids_tb_contents().Replace("\r", "").Split('\n').ToList();
+                if (sa[sa.Count - 1] == "") { sa.RemoveAt(sa.Count - 1); }
                 for (int i = 0;i<sa.Count;i++)
                 {
                     st.WriteLine("Device ID," + sa[i]);
@@ -119,9 +119,10 @@ namespace Apollo
             // still leaves the list empty rather than keeping old IDs.
             g.set_dev_ids_tb_contents(null);
 
+            StreamReader st = null;
             try
             {
-                StreamReader st = new StreamReader(
+                st = new StreamReader(
                 core_c.get_file_name(g, "Inventory", "ILT800_config", "txt", false));
                 string line;
                 while ((line = st.ReadLine()) != null)
@@ -133,6 +134,7 @@ namespace Apollo
             }
             catch
             {
+                if (st != null) { st.Close(); }
                 return 1;
             }
         }
@@ -185,10 +187,11 @@ namespace Apollo
                 StreamWriter st = new StreamWriter(
                 core_c.get_file_name(g, "Inventory", "ILT800_device_ids", "txt", false), false);
                 sa = g.get_dev_ids_tb_contents().Split('\n').ToList();
+                if (sa[sa.Count - 1] == "") { sa.RemoveAt(sa.Count - 1); }
                 for (int i = 0;i<sa.Count;i++)
                 {
                     // Carriage returns are stripped so that the file gets one ID per line; a
-                    // trailing newline in the contents still writes one final empty line.
+                    // trailing newline in the contents writes no final empty line.
                     string buf_s = sa[i].Replace("\r","");
                     st.WriteLine(buf_s);
                 }

@@ -410,11 +410,11 @@ namespace Apollo
                 exponent = (int)(Math.Floor(Math.Log10(value) / 1) * 1);
                 // The power of ten is cast to float, so digits can carry float rounding error.
                 digits = value * (float)Math.Pow(10, -exponent);
-                // This catches the case where the digits come out at 1000 or more and moves one
+                // This catches the case where the digits come out at 10 or more and moves one
                 // power of ten into the exponent.
-                if (digits >= 1000)
+                if (digits >= 10)
                 {
-                    digits /= 1000;
+                    digits /= 10;
                     exponent += 1;
                 }
             }
@@ -547,9 +547,10 @@ namespace Apollo
             List<string> ip_adrs = new List<string>();
             List<string> ports = new List<string>();
 
+            StreamReader sr = null;
             try
             {
-                StreamReader sr = new StreamReader(get_file_name(g, "Inventory", "wireless device list", "csv", false));
+                sr = new StreamReader(get_file_name(g, "Inventory", "wireless device list", "csv", false));
                 string line;
                 while ((line = sr.ReadLine()) != null)
                 {
@@ -564,6 +565,7 @@ namespace Apollo
             }
             catch
             {
+                if (sr != null) { sr.Close(); }
                 return 1;
             }
             // The ref lists are replaced only after the whole file has been read, so a failure
@@ -766,20 +768,23 @@ namespace Apollo
                 {
                     newfile = true;
                 }
-                wr = new StreamWriter(full_name, true);
-                if (newfile)
+                // The writer is closed even when a write throws.
+                using (wr = new StreamWriter(full_name, true))
                 {
-                    wr.WriteLine("Date,SerialNumber,CalFactorValue,CalIrradiance,CalSource");
+                    if (newfile)
+                    {
+                        wr.WriteLine("Date,SerialNumber,CalFactorValue,CalIrradiance,CalSource");
+                    }
+                    // Columns are written in the order date, serial number, cal factor, cal
+                    // irradiance, source, matching the header and not the argument order.
+                    string line = DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss.fff") + ",";
+                    line = line + sn + ",";
+                    line = line + cal_factor + ",";
+                    line = line + cal_irr + ",";
+                    line = line + cal_source;
+                    wr.WriteLine(line);
+                    wr.Close();
                 }
-                // Columns are written in the order date, serial number, cal factor, cal
-                // irradiance, source, matching the header and not the argument order.
-                string line = DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss.fff") + ",";
-                line = line + sn + ",";
-                line = line + cal_factor + ",";
-                line = line + cal_irr + ",";
-                line = line + cal_source;
-                wr.WriteLine(line);
-                wr.Close();
             }
             catch
             {

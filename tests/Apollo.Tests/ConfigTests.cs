@@ -27,6 +27,11 @@ namespace Apollo.Tests
 
             Assert.Equal("8.5", g.get_irr_threshold_low());
             Assert.Equal("1001\r\n1002\r\n", g.get_dev_ids_tb_contents());
+
+            // saved again as loaded, newline-terminated: no blank IDs come back
+            Assert.Equal(0, cfg.write_software_configuration());
+            Assert.Equal(0, cfg.read_software_configuration());
+            Assert.Equal("1001\r\n1002\r\n", g.get_dev_ids_tb_contents());
         }
 
         [Fact]
@@ -37,11 +42,11 @@ namespace Apollo.Tests
             g.set_dev_ids_tb_contents("1001\r\n\r\n1003\r\n");
 
             Assert.Equal(0, cfg.write_device_ids_to_file());
-            Assert.Equal(new[] { "1001", "", "1003", "" }, File.ReadAllLines(TestHome.inventory_file(g, "ILT800_device_ids.txt")));
+            Assert.Equal(new[] { "1001", "", "1003" }, File.ReadAllLines(TestHome.inventory_file(g, "ILT800_device_ids.txt")));
             g.set_dev_ids_tb_contents(null);
             Assert.Equal(0, cfg.read_device_ids_from_file());
 
-            Assert.Equal("1001\r\n\r\n1003\r\n\r\n", g.get_dev_ids_tb_contents());
+            Assert.Equal("1001\r\n\r\n1003\r\n", g.get_dev_ids_tb_contents());
         }
 
         [Fact]
