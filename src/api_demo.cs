@@ -17,9 +17,9 @@ namespace Apollo
         private TextBox api_receive;
         private RTG_Interface rtg;
 
-        public api_demo(TabPage form_tab_age, RTG_Interface rtg_local)
+        public api_demo(TabPage form_tab_page, RTG_Interface rtg_local)
         {
-            tp = form_tab_age;
+            tp = form_tab_page;
             rtg = rtg_local;
             enumerate_controls();
         }

@@ -21,13 +21,13 @@ namespace Apollo
         
 
         // constructor
-        public auto_calibrate(TabPage form_tab_age)
+        public auto_calibrate(TabPage form_tab_page)
         {
             // The meter gets its own interface so its port is independent of the device handle set
             // later by set_apollo_handle.
             ilt2500_c = new RTG_Interface();
             core_c = new core_class();
-            tp = form_tab_age;
+            tp = form_tab_page;
             enumerate_controls();
             cancel_flag = false;
         }

@@ -35,11 +35,11 @@ namespace Apollo
         List<int> stepper_steps;
         double rotate_factor;
 
-        public cosine_response(TabPage form_tab_age)
+        public cosine_response(TabPage form_tab_page)
         {
             ilt2500_c = new RTG_Interface();
             core_c = new core_class();
-            tp = form_tab_age;
+            tp = form_tab_page;
             enumerate_controls();
             set_stepper_steps();
             cancel_flag = false;

@@ -37,12 +37,12 @@ namespace Apollo
         public double rotate_factor;
 
         //---------------------------------------------------------------------------
-        public final_test(TabPage form_tab_age)
+        public final_test(TabPage form_tab_page)
         {
             ilt2500_c = new RTG_Interface();
             core_c = new core_class();
 
-            tp = form_tab_age;
+            tp = form_tab_page;
             enumerate_controls();
             cancel_flag = false;
 

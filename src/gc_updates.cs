@@ -51,9 +51,9 @@ namespace Apollo
         private System.DateTime gc_start_time;
 
         //------------------------------------------------------------------
-        public gc_updates(TabPage form_tab_age)
+        public gc_updates(TabPage form_tab_page)
         {
-            tp = form_tab_age;
+            tp = form_tab_page;
             enumerate_controls();
             graph_data = new System.Collections.Generic.List<double>();
             minutes_from_start = new System.Collections.Generic.List<double>();
