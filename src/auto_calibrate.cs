@@ -66,7 +66,7 @@ namespace Apollo
             {
                 ilt2500_c.close_rtgom_port();
             }
-            ilt2500_c.initialize_interface(3);
+            ilt2500_c.initialize_interface((int)RTG_ENUM.RTG_BT);
         }
         private double get_irradiance()
         {

@@ -167,7 +167,7 @@ namespace Apollo
             if (ilt2500_c != null)
             {
                 ilt2500_c.close_rtgom_port();
-                if (ilt2500_c.initialize_interface(3) != 0)
+                if (ilt2500_c.initialize_interface((int)RTG_ENUM.RTG_BT) != 0)
                 {
                     // On failed initialisation the handle is kept for the next sweep's scan, and
                     // this sweep stops before it moves.

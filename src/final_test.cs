@@ -241,7 +241,7 @@ namespace Apollo
             // Closes any open port first so that re-initialising does not fail on a port that is
             // still held.
             if (ilt2500_c.get_network_name().Contains("COM")) { ilt2500_c.close_rtgom_port(); }
-            ilt2500_c.initialize_interface(3);
+            ilt2500_c.initialize_interface((int)RTG_ENUM.RTG_BT);
         }
         //---------------------------------------------------------------------------
         private double get_irradiance()

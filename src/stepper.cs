@@ -19,7 +19,7 @@ namespace Apollo {
             lm_stepper = new RTG_Interface();
             // On init failure the interface is set to null. The move methods don't check this, so
             // callers should check stepper_active first.
-            if (lm_stepper.initialize_interface(4) != 0)
+            if (lm_stepper.initialize_interface((int)RTG_ENUM.RTG_USB_LEGACY) != 0)
                 lm_stepper = null;
         }
 
