@@ -407,7 +407,7 @@ namespace Apollo
             {
                 // The exponent is the power of ten of the leading digit; for example 123 gives 2,
                 // so digits becomes 1.23.
-                exponent = (int)(Math.Floor(Math.Log10(value) / 1) * 1);
+                exponent = (int)Math.Floor(Math.Log10(value));
                 // The power of ten is cast to float, so digits can carry float rounding error.
                 digits = value * (float)Math.Pow(10, -exponent);
                 // This catches the case where the digits come out at 10 or more and moves one

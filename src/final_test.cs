@@ -259,7 +259,7 @@ namespace Apollo
 
             string rs = apollo_c.send_generic_rtgom_command("gc");
             // A reply that does not parse becomes 0.0 instead of an exception.
-            try { val = System.Convert.ToDouble((String)rs); }
+            try { val = System.Convert.ToDouble(rs); }
             catch { val = 0.0; }
             return (val);
         }
@@ -345,7 +345,7 @@ namespace Apollo
         {
             // The sensor replies in units 1e12 times smaller than W/cm2. A reply of 5000000 reads
             // as 5e-6. A non-numeric reply throws here.
-            return ((double)System.Convert.ToDouble(apollo_c.send_generic_rtgom_command("getirr")) / 1.0e12);
+            return (System.Convert.ToDouble(apollo_c.send_generic_rtgom_command("getirr")) / 1.0e12);
         }
         //--------------------------------------------------------------------------
         bool verified_calibration()
