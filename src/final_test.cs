@@ -204,17 +204,16 @@ namespace Apollo
                     System.IO.Directory.CreateDirectory(share_path);
                 }
                 string fname = System.IO.Path.Combine(share_path, "apollo_cals.csv");
-                // Despite its name, this is true when the file is new, so that the header is
-                // written exactly once.
-                bool skip_header = false;
+                // True when the file is new, so that the header is written exactly once.
+                bool write_header = false;
 
                 if (!System.IO.File.Exists(fname)) {
-                    skip_header = true;
+                    write_header = true;
                 }
                 // Appends to the file. The writer is closed even when a write throws, and the
                 // empty catch hides that case.
                 using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fname, true)) {
-                    if (skip_header) { sw.WriteLine("Date,SerialNumber,CalFactorValue,CalIrradiance,CalSource"); }
+                    if (write_header) { sw.WriteLine("Date,SerialNumber,CalFactorValue,CalIrradiance,CalSource"); }
 
                     // Column order here is factor, then irradiance, which matches the header but is
                     // the reverse of the parameter order.
@@ -309,10 +308,10 @@ namespace Apollo
             DateTime t = DateTime.Now;
 
             main_tb.AppendText("Existing cal factor = " + existing_cf.ToString("G3") + "\r\n");
-            string s = "setcalfactorirr " + cal_irradiance_val.ToString("G4") + " " +
+            string command = "setcalfactorirr " + cal_irradiance_val.ToString("G4") + " " +
                 t.Year.ToString()+ " " + t.Month.ToString() + " " + t.Day.ToString();
 
-            if (apollo_c.send_generic_rtgom_command(s) == "0\r") {
+            if (apollo_c.send_generic_rtgom_command(command) == "0\r") {
                 main_tb.AppendText("Cal factor set successfully\r\n");
                 // A factor the sensor accepted but that fails re-reading still returns 2, and
                 // run() reports it as calibration stage code 3.
@@ -325,8 +324,7 @@ namespace Apollo
             }
             // The factor is read back from the sensor rather than computed here, so the stored
             // value is the one the sensor actually holds.
-            core_class cc = new core_class();
-            cal_factor_val = cc.get_apollo_cal_factor_val(apollo_c);
+            cal_factor_val = core_c.get_apollo_cal_factor_val(apollo_c);
             main_tb.AppendText("Calibration value assigned and re-test passed.\r\n");
             main_tb.AppendText("Cal Factor = " + cal_factor_val.ToString("G4") + "\r\n");
             if (existing_cf > 0.0) { 
