@@ -87,9 +87,9 @@ namespace Apollo {
                 test_port.Close();
                 return false;
             }
-            String serial_number;
+            String reply;
             try {
-                serial_number = test_port.ReadLine();
+                reply = test_port.ReadLine();
             }
             catch {
                 test_port.Close();
@@ -97,7 +97,7 @@ namespace Apollo {
             }
             // This is a loose match: any device that answers *STB? with a line containing '0' is
             // taken as the source.
-            if (serial_number.Contains("0")) {
+            if (reply.Contains("0")) {
                 test_port.Close();
                 return true;
             } else {
@@ -499,8 +499,8 @@ namespace Apollo {
                             // convert output to a number
                             actual_current = Convert.ToDouble(reply);
 
-                            // convert from pA's to A's
-                            Double pa_display = detector_current[i];
+                            // the setpoint, in A
+                            Double setpoint = detector_current[i];
 
                             // On these firmware versions the detector reports picoamps, so
                             // dividing by 1e12 gives amps. Example: a reply of 1000 becomes 1e-9
@@ -510,7 +510,7 @@ namespace Apollo {
                             }
 
                             // calculate the difference
-                            Double temp_calc = (Math.Abs(pa_display - actual_current) / pa_display) * 100;
+                            Double temp_calc = (Math.Abs(setpoint - actual_current) / setpoint) * 100;
                             percent_diff = String.Format("{0:N2}%", temp_calc);
 
                             // decide whether we should mark as fail, this is a nice idea but doesn't represent accuracy
@@ -519,11 +519,11 @@ namespace Apollo {
                                 result = 1;
                                 continue;
                             }
-                            else if ((Math.Abs(pa_display - actual_current) > (current_floor / 2))) {
-                                if (pa_display <= current_floor * 20 && temp_calc > 10.01) {
+                            else if ((Math.Abs(setpoint - actual_current) > (current_floor / 2))) {
+                                if (setpoint <= current_floor * 20 && temp_calc > 10.01) {
                                     result = 1;
                                     continue;
-                                } else if (pa_display > current_floor * 20 && temp_calc > 5.01) {
+                                } else if (setpoint > current_floor * 20 && temp_calc > 5.01) {
                                     result = 1;
                                     continue;
                                 }
