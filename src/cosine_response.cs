@@ -300,16 +300,16 @@ namespace Apollo
 
         private int send_results_to_file(List<double> angle_vals, List<double> report_vals)
         {
-            string stra;
+            string file_name;
             StreamWriter wr;
-            stra = core_c.get_file_name(g, "Reports", "CosResp", "csv", true);
+            file_name = core_c.get_file_name(g, "Reports", "CosResp", "csv", true);
             // A name typed into the text box replaces the timestamped default; the file is
             // appended to, so reusing a name adds a second block to the same file.
             if (filename_tb.Text.Length > 0)
             {
-                stra = core_c.get_file_name(g, "Reports", filename_tb.Text, "csv", false);
+                file_name = core_c.get_file_name(g, "Reports", filename_tb.Text, "csv", false);
             }
-            g.set_recording_file_name(stra);
+            g.set_recording_file_name(file_name);
             try
             {
                 wr = new StreamWriter(g.get_recording_file_name(), true);
