@@ -192,8 +192,7 @@ namespace Apollo
                 {
                     // Carriage returns are stripped so that the file gets one ID per line; a
                     // trailing newline in the contents writes no final empty line.
-                    string buf_s = sa[i].Replace("\r","");
-                    st.WriteLine(buf_s);
+                    st.WriteLine(sa[i].Replace("\r",""));
                 }
                 st.Close();
                 return 0;

@@ -619,14 +619,11 @@ namespace Apollo
         public string dataset_to_CSV(DataSet ds)
         {
             string csv_result = null;
-            int num_dts = ds.Tables.Count;
-            string[] inputs = new string[num_dts];
-            for (int i = 0;i<num_dts;i++)
+            for (int i = 0;i<ds.Tables.Count;i++)
             {
-                inputs[i] = datatable_to_CSV(ds.Tables[i]);
                 // Tables are joined with no separator line; each one starts with its own header
                 // row.
-                csv_result += inputs[i];
+                csv_result += datatable_to_CSV(ds.Tables[i]);
             }
             return csv_result;
         }
@@ -758,8 +755,7 @@ namespace Apollo
                 {
                     Directory.CreateDirectory(combined_path);
                 }
-                string filename;
-                filename = prefix + "." + extension;
+                string filename = prefix + "." + extension;
                 string full_name = Path.Combine(combined_path, filename);
                 bool newfile = false;
                 // The existence check comes before opening for append, so the header line is

@@ -315,17 +315,11 @@ namespace Apollo
                 wr = new StreamWriter(g.get_recording_file_name(), true);
                 wr.WriteLine("Serial Number," + device_sn);
                 wr.WriteLine("Model ID," + device_model_id);
-                string head = "Degrees,";
-                head += "RelativeVal";
-                wr.WriteLine(head);
+                wr.WriteLine("Degrees,RelativeVal");
                 // The raw currents are written, not the normalized values shown on the chart.
                 for (int i = 0; i < report_vals.Count; i++)
                 {
-                    string buf1 = String.Format(angle_vals[i].ToString("G7"));
-                    string buf = String.Format(report_vals[i].ToString("G7"));
-                    string line = null;
-                    line = buf1 + "," + buf;
-                    wr.WriteLine(line);
+                    wr.WriteLine(angle_vals[i].ToString("G7") + "," + report_vals[i].ToString("G7"));
                 }
                 wr.Close();
             }

@@ -471,7 +471,6 @@ namespace Apollo {
                 dg.Refresh();
                 Application.DoEvents();
 
-                List<Double> setpoints_list = new List<Double>();
                 List<Double> readings_list = new List<Double>();
                 cs_pass_cnt = 0;
                 // Runs in descending order, so index 0 (the zero-current point) is measured last.
