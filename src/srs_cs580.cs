@@ -509,8 +509,8 @@ namespace Apollo {
                             }
 
                             // calculate the difference
-                            Double temp_calc = (Math.Abs(setpoint - actual_current) / setpoint) * 100;
-                            percent_diff = String.Format("{0:N2}%", temp_calc);
+                            Double percent_error = (Math.Abs(setpoint - actual_current) / setpoint) * 100;
+                            percent_diff = String.Format("{0:N2}%", percent_error);
 
                             // decide whether we should mark as fail, this is a nice idea but doesn't represent accuracy
                             if (i == 0 && actual_current != 0) {
@@ -519,10 +519,10 @@ namespace Apollo {
                                 continue;
                             }
                             else if ((Math.Abs(setpoint - actual_current) > (current_floor / 2))) {
-                                if (setpoint <= current_floor * 20 && temp_calc > 10.01) {
+                                if (setpoint <= current_floor * 20 && percent_error > 10.01) {
                                     result = 1;
                                     continue;
-                                } else if (setpoint > current_floor * 20 && temp_calc > 5.01) {
+                                } else if (setpoint > current_floor * 20 && percent_error > 5.01) {
                                     result = 1;
                                     continue;
                                 }
